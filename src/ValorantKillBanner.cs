@@ -224,7 +224,10 @@ public class ValorantKillBanner : Script
             return;
         }
 
-        DrawAnimatedBanner();
+        if (UseAnimatedBanner)
+            DrawAnimatedBanner();
+        else
+            DrawStaticBanner();
     }
 
     // ─── Animated frame-by-frame banner (KillAnim folder) ─────────────────
