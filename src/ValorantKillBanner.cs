@@ -133,9 +133,8 @@ public class ValorantKillBanner : Script
         {
             _currentStreak = 0;
             _streakByCharacter[characterHash] = 0;
-            // Clearing on death lets corpses still in the world be examined again, but their
-            // killer is checked afresh, so only kills by the player count.
-            _countedPeds.Clear();
+            // Counted corpses stay counted across death: the respawned player keeps its handle,
+            // so a corpse that it killed before would count again.
         }
         else
         {

@@ -120,9 +120,9 @@ public class ValorantKillBannerTests
 
         _player.IsDead = true;
         Run(script, 0.1);
-        World.Peds.RemoveAll(ped => ped != _player);
         _player.IsDead = false;
 
+        // The corpses left from before the death do not count again.
         Kill(PlayerHandle);
         Assert.Contains("kill1_frame_001", Run(script, 0.1));
 
