@@ -208,11 +208,11 @@ public class ValorantKillBanner : Script
         _bannerShownAt = DateTime.Now;
     }
 
-    private void PlayKillSound(int index)
+    private void PlayKillSound(int tier)
     {
         // Slots for missing wav files stay null and are skipped; playback errors are swallowed so
         // a bad sound never stops the tick.
-        try { _killSounds[index - 1]?.Play(); } catch { }
+        try { _killSounds[tier - 1]?.Play(); } catch { }
     }
 
     private void DrawBanner()
