@@ -169,9 +169,7 @@ public class ValorantKillBanner : Script
 
     private void DetectKills(Ped playerPed)
     {
-        Ped[] peds = World.GetAllPeds();
-
-        foreach (Ped ped in peds)
+        foreach (Ped ped in World.GetAllPeds())
         {
             if (ped == null || !ped.Exists() || !ped.IsDead)
                 continue;
@@ -332,7 +330,6 @@ public class ValorantKillBanner : Script
         float x = (screenW - bannerW) / 2f;
         float y = screenH * 0.6f;
 
-        Sprite sprite = new Sprite(dict, textureName, new SizeF(bannerW, bannerH), new PointF(x, y));
-        sprite.Draw();
+        new Sprite(dict, textureName, new SizeF(bannerW, bannerH), new PointF(x, y)).Draw();
     }
 }
